@@ -96,7 +96,7 @@ namespace Halide
         {
             // A new empty object is added only when the key is absent or null. An existing object
             // is kept with its contents.
-            if ((jsonObject is not null) && (jsonObject[key]?.AsObject() is null)) jsonObject.Add(key, new JsonObject());
+            if ((jsonObject is not null) && (jsonObject[key]?.AsObject() is null)) jsonObject[key] = new JsonObject();
             // The returned object is the one stored in jsonObject, so changes made to it show up
             // in the parent.
             return jsonObject?[key]?.AsObject();
@@ -220,7 +220,7 @@ namespace Halide
                 });
                 var element = jsonDocument.RootElement;
                 // Every object key in the parsed result is camel-cased. For example,
-                // {"A":{"BC":1}} becomes {"a":{"bC":1}}.
+                // {"A":{"BC":1}} becomes {"a":{"bc":1}}.
                 return element.ToCamelCase();
             }
             catch { return default; }
