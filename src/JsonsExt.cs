@@ -38,7 +38,7 @@ namespace Halide
                 else if (typeof(T) == typeof(string) && value.ValueKind == JsonValueKind.String) return (T)(object)(value.GetString()
                     ?? (object?)defaultValue as string
                     ?? string.Empty);
-                else if (typeof(T) == typeof(string[])) return (T)(object)jsonPathResult.Select(o => o.GetString() ?? string.Empty).ToArray();
+                else if (typeof(T) == typeof(string[]) && jsonPathResult.All(o => o.ValueKind is JsonValueKind.String or JsonValueKind.Null)) return (T)(object)jsonPathResult.Select(o => o.GetString() ?? string.Empty).ToArray();
             }
             // This is reached when nothing matches, when the kind does not fit T, or when T is not
             // one of the handled types.
@@ -73,8 +73,8 @@ namespace Halide
         public static bool HasValue<T>(this JsonObject jsonObject, string key)
         {
             // The stored value must be readable as T. A number stored under a string key gives
-            // false here.
-            bool hasValue = jsonObject[key]?.AsValue().TryGetValue<T>(out _) == true;
+            // false here, and so does an object or an array.
+            bool hasValue = (jsonObject[key] as JsonValue)?.TryGetValue<T>(out _) == true;
             if (hasValue)
             {
                 // MinValue dates and empty strings count as no value, even though they are present

@@ -54,7 +54,7 @@ namespace Halide.Tests
         [Fact]
         public void KeyChecksOnAJsonObject()
         {
-            var o = Object("""{"name":"Ann","empty":"","nothing":null,"age":41,"born":"0001-01-01T00:00:00","day":"2001-02-03T00:00:00"}""");
+            var o = Object("""{"name":"Ann","empty":"","nothing":null,"age":41,"born":"0001-01-01T00:00:00","day":"2001-02-03T00:00:00","child":{"a":1}}""");
             Assert.True(o.Exists("name"));
             Assert.True(o.NotExists("missing"));
             Assert.True(o.NotExists("nothing"));
@@ -64,6 +64,7 @@ namespace Halide.Tests
             Assert.True(o.HasNoValue<string>("empty"));
             Assert.True(o.HasNoValue<DateTime>("born"));
             Assert.True(o.HasNoValue<string>("age"));
+            Assert.True(o.HasNoValue<string>("child"));
         }
 
         [Fact]
