@@ -36,7 +36,7 @@ namespace Halide
                 else if (typeof(T) == typeof(DateTime) && value.ValueKind == JsonValueKind.String) { if (value.TryGetDateTime(out DateTime n)) return (T)(object)n; }
                 else if (typeof(T) == typeof(DateTimeOffset) && value.ValueKind == JsonValueKind.String) { if (value.TryGetDateTimeOffset(out DateTimeOffset n)) return (T)(object)n; }
                 else if (typeof(T) == typeof(string) && value.ValueKind == JsonValueKind.String) return (T)(object)(value.GetString()
-                    ?? (object?)defaultValue as string
+                    ?? defaultValue as string
                     ?? string.Empty);
                 else if (typeof(T) == typeof(string[]) && jsonPathResult.All(o => o.ValueKind is JsonValueKind.String or JsonValueKind.Null)) return (T)(object)jsonPathResult.Select(o => o.GetString() ?? string.Empty).ToArray();
             }
@@ -177,7 +177,7 @@ namespace Halide
             {
                 // The document is disposed at the end of the try, so the result must not reference
                 // it directly.
-                using var serializeToJsonElement = JsonSerializer.SerializeToDocument(entity, new JsonSerializerOptions()
+                using var jsonDocument = JsonSerializer.SerializeToDocument(entity, new JsonSerializerOptions()
                 {
                     Converters = { new JsonElementConverter() }
                     ,
@@ -187,10 +187,9 @@ namespace Halide
                     WriteIndented = false,
                     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
                 });
-                var element = serializeToJsonElement.RootElement;
                 // ToCamelCase returns a cloned element that does not depend on the disposed
                 // document.
-                return element.ToCamelCase();
+                return jsonDocument.RootElement.ToCamelCase();
             }
             catch { return default; }
         }
@@ -218,10 +217,9 @@ namespace Halide
                 {
                     AllowTrailingCommas = true,
                 });
-                var element = jsonDocument.RootElement;
                 // Every object key in the parsed result is camel-cased. For example,
                 // {"A":{"BC":1}} becomes {"a":{"bc":1}}.
-                return element.ToCamelCase();
+                return jsonDocument.RootElement.ToCamelCase();
             }
             catch { return default; }
         }
@@ -274,10 +272,9 @@ namespace Halide
             // {"UserName":1} comes back as {"userName":1}, and so do keys in nested objects and
             // arrays.
             using var jsonDocument = JsonDocument.Parse(jsonElement.ToCamelCaseJson());
-            var element = jsonDocument.RootElement;
             // The document is disposed when this method returns, so the root is cloned. Without
             // the clone the returned element would point into released memory.
-            return element.Clone();
+            return jsonDocument.RootElement.Clone();
         }
     }
 
